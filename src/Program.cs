@@ -17,6 +17,7 @@ namespace karen_update
 
         static void Main(string[] args)
         {
+                  homeurl = Environment.GetEnvironmentVariable("KAREN_HOMEURL") ?? homeurl;
                   // Command Line Interface
 
                   // Folder
