@@ -28,7 +28,7 @@ namespace karen_update
                   }
                   string[] folderArr = folder.Split(deletor);
                   string folderL = folderArr[(folderArr.GetUpperBound(0))];
-                  string folderF = char.ToUpper(folderL.First()) + folderL.Substring(1).ToLower();
+                  string folderF = folderL == "" ? "" : char.ToUpper(folderL.First()) + folderL.Substring(1).ToLower();
 
                   string parentFolder = folderArr[0];
                   for (int i = 1; i < folderArr.GetUpperBound(0); i++) {
@@ -97,8 +97,8 @@ namespace karen_update
                         if(webDataJson.versions != null) {
                           string payVersion = webDataJson.versions[0].ToString();
 
-                          int nextVersion = Convert.ToInt32(payVersion.Replace(".", ""));
-                          int selfVersion = Convert.ToInt32(version.Replace(".", ""));
+                          Version nextVersion = new Version(payVersion);
+                          Version selfVersion = new Version(version);
                           if (nextVersion > selfVersion) {
                             Console.ForegroundColor = ConsoleColor.Green;
                             Console.WriteLine("Getting ready to update Karen v" + version + " to 'v" + payVersion + "'...");
@@ -131,7 +131,7 @@ namespace karen_update
                               } catch {
                                 Console.ForegroundColor = defaultForeColor;
 
-                                File.Copy(tempFolder + deletor + "karen_" + version + ".dll", tempFolder + deletor + "karen.dll");
+                                File.Copy(tempFolder + deletor + "karen_" + version + ".dll", tempFolder + deletor + "karen.dll", true);
                                 File.Delete(tempFolder + deletor + "karen_" + version + ".dll");
 
                                 Console.ForegroundColor = ConsoleColor.Red;
