@@ -21,22 +21,22 @@ namespace karen_update
                   // Command Line Interface
 
                   // Folder
-                  string deletor = "\\";
+                  string separator = "\\";
                   string folder = Environment.CurrentDirectory;
-                  if (folder.Split(deletor).GetUpperBound(0) == 0) {
-                    deletor = "/";
+                  if (folder.Split(separator).GetUpperBound(0) == 0) {
+                    separator = "/";
                   }
-                  string[] folderArr = folder.Split(deletor);
+                  string[] folderArr = folder.Split(separator);
                   string folderL = folderArr[(folderArr.GetUpperBound(0))];
                   string folderF = folderL == "" ? "" : char.ToUpper(folderL.First()) + folderL.Substring(1).ToLower();
 
                   string parentFolder = folderArr[0];
                   for (int i = 1; i < folderArr.GetUpperBound(0); i++) {
-                    parentFolder = parentFolder + deletor + folderArr[i];
+                    parentFolder = parentFolder + separator + folderArr[i];
                   }
 
                   // App folder
-                  string tempFolder = AppDomain.CurrentDomain.BaseDirectory;
+                  string appFolder = AppDomain.CurrentDomain.BaseDirectory;
 
                   // Karen CLI
                   ConsoleColor defaultForeColor = Console.ForegroundColor;
@@ -65,7 +65,7 @@ namespace karen_update
                     command1 = "";
                     unmask = true;
                   }
-                  if(File.Exists(tempFolder + deletor + "karen.json")
+                  if(File.Exists(appFolder + separator + "karen.json")
                   || command1 == ("-h").ToUpper()
                   || command1 == ("help").ToUpper()
                   || command1 == ("--help").ToUpper()
@@ -73,7 +73,7 @@ namespace karen_update
                   || command1 == ("--info").ToUpper()
                   ) {
                     try {
-                      dynamic confData = JsonConvert.DeserializeObject(File.ReadAllText(tempFolder + deletor + "karen.json"));
+                      dynamic confData = JsonConvert.DeserializeObject(File.ReadAllText(appFolder + separator + "karen.json"));
                       if (confData.version != "") {
                         version = confData.version;
                       }
@@ -95,44 +95,44 @@ namespace karen_update
                         dynamic webDataJson = JsonConvert.DeserializeObject(webData);
 
                         if(webDataJson.versions != null) {
-                          string payVersion = webDataJson.versions[0].ToString();
+                          string latestVersion = webDataJson.versions[0].ToString();
 
-                          Version nextVersion = new Version(payVersion);
+                          Version nextVersion = new Version(latestVersion);
                           Version selfVersion = new Version(version);
                           if (nextVersion > selfVersion) {
                             Console.ForegroundColor = ConsoleColor.Green;
-                            Console.WriteLine("Getting ready to update Karen v" + version + " to 'v" + payVersion + "'...");
+                            Console.WriteLine("Getting ready to update Karen v" + version + " to 'v" + latestVersion + "'...");
                             Console.ForegroundColor = defaultForeColor;
 
                             try {
-                              if(File.Exists(tempFolder + deletor + "karen_" + version + ".dll")){
-                                File.Delete(tempFolder + deletor + "karen_" + version + ".dll");
+                              if(File.Exists(appFolder + separator + "karen_" + version + ".dll")){
+                                File.Delete(appFolder + separator + "karen_" + version + ".dll");
                               }
-                              File.Copy(tempFolder + deletor + "karen.dll", tempFolder + deletor + "karen_" + version + ".dll");
-                              File.Delete(tempFolder + deletor + "karen.dll");
+                              File.Copy(appFolder + separator + "karen.dll", appFolder + separator + "karen_" + version + ".dll");
+                              File.Delete(appFolder + separator + "karen.dll");
                               try {
                                 Console.ForegroundColor = ConsoleColor.Green;
 
                                 // Update
                                 WebClient client = new WebClient();
                                 string downloadLink = homeurl + "/download/?content=update";
-                                client.DownloadFile(downloadLink, tempFolder + deletor + "karen.dll");
+                                client.DownloadFile(downloadLink, appFolder + separator + "karen.dll");
 
                                 // Create JSON
-                                File.Delete(tempFolder + deletor + "karen.json");
-                                string setJson = "{\"version\":\"" + payVersion + "\",\"token\":\"" + token + "\"}";
-                                var setFile = new StreamWriter(tempFolder + deletor + "karen.json");
+                                File.Delete(appFolder + separator + "karen.json");
+                                string setJson = "{\"version\":\"" + latestVersion + "\",\"token\":\"" + token + "\"}";
+                                var setFile = new StreamWriter(appFolder + separator + "karen.json");
                                 setFile.Write(setJson);
                                 setFile.Dispose();
 
                                 // Success
-                                Console.WriteLine("Karen successfully updated to v" + payVersion + ".");
+                                Console.WriteLine("Karen successfully updated to v" + latestVersion + ".");
                                 Console.ForegroundColor = defaultForeColor;
                               } catch {
                                 Console.ForegroundColor = defaultForeColor;
 
-                                File.Copy(tempFolder + deletor + "karen_" + version + ".dll", tempFolder + deletor + "karen.dll", true);
-                                File.Delete(tempFolder + deletor + "karen_" + version + ".dll");
+                                File.Copy(appFolder + separator + "karen_" + version + ".dll", appFolder + separator + "karen.dll", true);
+                                File.Delete(appFolder + separator + "karen_" + version + ".dll");
 
                                 Console.ForegroundColor = ConsoleColor.Red;
                                 Console.WriteLine("Update failed.\n");
@@ -142,8 +142,8 @@ namespace karen_update
                               Console.ForegroundColor = ConsoleColor.Red;
                               Console.WriteLine("Karen does not have permission to update its own folder!");
                               Console.ForegroundColor = defaultForeColor;
-                              if(File.Exists(tempFolder + deletor + "karen_" + version + ".dll")){
-                                File.Delete(tempFolder + deletor + "karen_" + version + ".dll");
+                              if(File.Exists(appFolder + separator + "karen_" + version + ".dll")){
+                                File.Delete(appFolder + separator + "karen_" + version + ".dll");
                               }
                             }
                           } else {
@@ -164,7 +164,7 @@ namespace karen_update
                     || command1 == ("help").ToUpper()
                     || command1 == ("--help").ToUpper()
                     ) {
-                      cliClear = CreateHelp(deletor, version, 1);
+                      cliClear = CreateHelp(separator, version, 1);
                     }
                     // Info
                     else if (command1 == ("info").ToUpper()
@@ -186,7 +186,7 @@ namespace karen_update
                     Console.WriteLine("   Read help for more options and commands.");
                   }
                   if(cliClear == 0) {
-                    cliClear = CreateHelp(deletor, version, 0);
+                    cliClear = CreateHelp(separator, version, 0);
                   }
         }
         
@@ -255,7 +255,7 @@ namespace karen_update
             Console.WriteLine("Updater for Karen" + version + " Evtaro Studio SDK");
             Console.WriteLine("Created by Ali Cyderel");
         }
-        private static int CreateHelp (string X, string version = "", int isfull = 0) {
+        private static int CreateHelp (string separator, string version = "", int isfull = 0) {
             if(version != "") {
               version = " (v" + version + ")";
             }
