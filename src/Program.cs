@@ -27,7 +27,7 @@ namespace karen_update
                     separator = "/";
                   }
                   string[] folderArr = folder.Split(separator);
-                  string folderL = folderArr[(folderArr.GetUpperBound(0))];
+                  string folderL = folderArr[folderArr.GetUpperBound(0)];
                   string folderF = folderL == "" ? "" : char.ToUpper(folderL.First()) + folderL.Substring(1).ToLower();
 
                   string parentFolder = folderArr[0];
@@ -191,8 +191,6 @@ namespace karen_update
         }
         
         public static string FetchData(string url, bool showError) {
-              ConsoleColor defaultForeColor = Console.ForegroundColor;
-
               string ret = "";
 
               try {
@@ -208,7 +206,7 @@ namespace karen_update
                 // KeepAlive
                 request.KeepAlive = false;
 
-                // Set dimouts
+                // Set timeout
                 request.Timeout = 60000;
 
                 request.AllowAutoRedirect = false;
@@ -244,8 +242,6 @@ namespace karen_update
         }
 
         private static void CreateInfo (string version = "") {
-            ConsoleColor defaultForeColor = Console.ForegroundColor;
-
             if(version != "") {
               version = " (v" + version + ")";
             }
